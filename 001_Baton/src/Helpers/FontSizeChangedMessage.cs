@@ -1,0 +1,13 @@
+using CommunityToolkit.Mvvm.Messaging.Messages;
+
+namespace baton.Helpers;
+
+/// <summary>
+/// Carries the new font size as its value, so recipients read Value without a cast.
+/// </summary>
+public class FontSizeChangedMessage : ValueChangedMessage<double>
+{
+    public FontSizeChangedMessage(double value) : base(value)
+    {
+    }
+}
