@@ -1,6 +1,5 @@
 using Baton.Chat;
 using Baton.SQLite;
-using Baton.TestModel;
 using OneSignalSDK.DotNet.Core.Debug;
 using System.Diagnostics;
 using System.Text.Json;

@@ -1,5 +1,4 @@
 using Baton.Chat;
-using Baton.Extension;
 
 namespace Baton
 {

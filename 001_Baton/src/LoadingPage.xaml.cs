@@ -6,7 +6,6 @@ using Microsoft.Maui.Controls.Xaml;
 
 namespace Baton;
 
-[XamlFilePath("LoadingPage.xaml")] // Specifies the XAML file path for this page
 public partial class LoadingPage : ContentPage
 {
     private readonly System.Net.Http.HttpClient _httpClient;

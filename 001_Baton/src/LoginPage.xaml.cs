@@ -6,7 +6,6 @@ using Microsoft.Maui.Controls;
 using Baton.Model.DTOs;
 using Baton.Model;
 using Microsoft.Maui.Storage;
-using Maui_Baton_Account.Pages;
 
 namespace Baton
 {

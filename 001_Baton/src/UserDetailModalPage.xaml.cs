@@ -1,11 +1,13 @@
 using CommunityToolkit.Mvvm.Messaging;
 using System.Net.Http;
 using System.Text.Json;
+#if ANDROID
 using Android.Provider;
+#endif
+using Baton.Model.Contracts;
 using Baton.Organization;
 using Baton.Realtime;
 using Baton.SQLite;
-using Baton.ViewModel.Messages;
 using Microsoft.Maui.ApplicationModel;
 using static System.Net.WebRequestMethods;
 using Application = Microsoft.Maui.Controls.Application;
@@ -136,6 +138,7 @@ public partial class UserDetailModalPage : ContentPage
     {
         try
         {
+#if ANDROID
             var intent = new Android.Content.Intent(Android.Content.Intent.ActionInsert);
             intent.SetType(ContactsContract.Contacts.ContentType);
             // Each Replace only removes a prefix if the label text contains one. The labels are
@@ -149,6 +152,9 @@ public partial class UserDetailModalPage : ContentPage
             // not from an activity.
             intent.SetFlags(Android.Content.ActivityFlags.NewTask);
             context.StartActivity(intent);
+#else
+            throw new PlatformNotSupportedException("Android only");
+#endif
         }
         catch (Exception ex)
         {
@@ -243,14 +249,14 @@ public partial class UserDetailModalPage : ContentPage
             var dmKeyHex = ComputeDmKeyHex(myLogonId, targetLogonId);
 
             // 로컬에 같은 DmKeyHex가 있으면 → 기존 방으로 이동
-            var cachedRooms = await _local.GetRoomsOrderedAsync(take: 200);
+            var cachedRooms = await _local.GetRoomsOrderedAsync(size: 200);
             RoomLocal? existing = null;
             foreach (var r in cachedRooms)
             {
                 // A cached room matches only if it is a DM and has a non-empty key. Only the first
                 // 200 rooms returned by GetRoomsOrderedAsync are searched. If no match is found
                 // there, the server is asked to create or look up the room.
-                if (r.RoomType == (byte)RoomType.DM &&
+                if (r.RoomType == (byte)RoomType.Dm &&
                     !string.IsNullOrEmpty(r.DmKeyHex) &&
                     string.Equals(r.DmKeyHex, dmKeyHex, StringComparison.OrdinalIgnoreCase))
                 {

@@ -182,21 +182,3 @@ public partial class DeviceManagerModalPage : ContentPage
         return null;
     }
 }
-
-internal static class JsonExt
-{
-    /// <summary>
-    /// Returns null when the property is absent, so callers can chain with ?. and ??.
-    /// </summary>
-    public static JsonElement? GetPropertyOrDefault(this JsonElement e, string name)
-        => e.TryGetProperty(name, out var v) ? v : null;
-
-    public static DateTime? GetDateTimeOrNull(this JsonElement e)
-    {
-        // TryParse follows the current culture. An unparsable or non-string value yields null, not
-        // an exception.
-        if (e.ValueKind == JsonValueKind.String && DateTime.TryParse(e.GetString(), out var dt))
-            return dt;
-        return null;
-    }
-}

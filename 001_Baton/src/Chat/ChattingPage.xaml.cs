@@ -71,7 +71,11 @@ public partial class ChattingPage : ContentPage, IQueryAttributable
         _local = local;
         _api = api;
         _coordinator = coordinator;
+#if ANDROID
         _scroll = new AndroidChatScrollController();
+#else
+        _scroll = new DefaultChatScrollController();
+#endif
 
         BindingContext = this;
         Loaded += OnPageLoaded;
@@ -136,7 +140,7 @@ public partial class ChattingPage : ContentPage, IQueryAttributable
             {
                 var cursor = await _local.GetOrCreateCursorAsync(_roomId).ConfigureAwait(false);
 
-                var rooms = await _local.GetRoomsOrderedAsync(limit: 100).ConfigureAwait(false);
+                var rooms = await _local.GetRoomsOrderedAsync(size: 100).ConfigureAwait(false);
                 var room = rooms.FirstOrDefault(x => x.RoomId == _roomId);
                 // Server backfill runs only when the room list shows messages past the local sync
                 // cursor.
@@ -198,7 +202,7 @@ public partial class ChattingPage : ContentPage, IQueryAttributable
             var me = Preferences.Get("LogonId", string.Empty);
             var backFill = new BackFill(_api, _local, me);
 
-            await backFill.BackfillRoomIfNeededAsync(roomId, requiredServerSeq: targetServerSeq, pageSize: 200).ConfigureAwait(false);
+            await backFill.BackfillRoomIfNeededAsync(roomId, serverLastSeq: targetServerSeq, take: 200).ConfigureAwait(false);
 
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
@@ -243,7 +247,7 @@ public partial class ChattingPage : ContentPage, IQueryAttributable
         {
             await _local.UpdateReadCursorAsync(_roomId, seq);
             var me = Preferences.Get("LogonId", string.Empty);
-            var body = JsonSerializer.Serialize(new { roomId = _roomId, userId = me, seq = seq });
+            var body = JsonSerializer.Serialize(new { roomId = _roomId, userId = me, lastReadServerSeq = seq });
             var content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
             var resp = await _api.PostAsync("/ChatRelay/read", content);
             resp.EnsureSuccessStatusCode();

@@ -1,11 +1,8 @@
-using Android.Content;
-using Android.Util;
 using Baton.Chat.DTO;
 using Baton.Model.Contracts;
 using global::SQLite;
 using Microsoft.Maui.Storage;
 using SQLitePCL;
-using Application = Android.App.Application;
 
 namespace Baton.SQLite;
 
@@ -404,19 +401,19 @@ public sealed class SQLiteDbContext
 
     public async Task<List<MessageLocal>> GetRoomMessagesAsync(
         Guid roomId,
-        int? lastSeq = null,
-        int pageSize = 20)
+        int? beforeServerSeq = null,
+        int take = 20)
     {
         try
         {
             var q = _db.Table<MessageLocal>().Where(x => x.RoomId == roomId);
 
-            // Keyset paging: lastSeq is the oldest sequence already shown, and only older messages
+            // Keyset paging: beforeServerSeq is the oldest sequence already shown, and only older messages
             // are returned.
-            if (lastSeq.HasValue) q = q.Where(x => x.ServerSeq < lastSeq.Value);
+            if (beforeServerSeq.HasValue) q = q.Where(x => x.ServerSeq < beforeServerSeq.Value);
 
             var list = await q.OrderByDescending(x => x.ServerSeq)
-                .Take(pageSize)
+                .Take(take)
                 .ToListAsync();
 
             // Fetched newest-first so Take keeps the most recent page, then reversed to ascending

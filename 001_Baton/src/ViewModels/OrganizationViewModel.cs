@@ -1,5 +1,4 @@
 using Baton.Model.Bundles;
-using Baton.Services;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

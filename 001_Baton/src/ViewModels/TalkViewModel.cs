@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 
 namespace Baton.ViewModels;
 
-public sealed class TalkViewModel : BindableBase
+public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
     private readonly SQLiteDbContext _local;
     private readonly BatonChat _rt;

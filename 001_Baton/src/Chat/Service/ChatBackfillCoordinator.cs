@@ -4,18 +4,6 @@ using System.Net.Http;
 
 namespace Baton.Chat.Service;
 
-public interface IChatBackfillCoordinator
-{
-    string CurrentUserId { get; }
-    Task InitializeForUserAsync(string userId);
-    Task EnsureRoomBackfillAsync(Guid roomId, long serverLastSeq, int take = 200, CancellationToken ct = default);
-    Task EnsureRoomsBackfillAsync(IEnumerable<(Guid roomId, long serverLastSeq, DateTime? serverLastTs)> rooms,
-                                  bool syncMembers = true, bool syncAccounts = false, bool syncMeta = true,
-                                  CancellationToken ct = default);
-    Task EnsureGapBackfillAsync(Guid roomId, long targetServerSeq, CancellationToken ct = default);
-    Task EnsureAccountsCompactAsync(bool force = false, CancellationToken ct = default);
-}
-
 /// <summary>
 /// Central one-stop object that the view-model (or any caller) can use to ensure that
 ///   1. the device's SQLite copy is up-to-date with the server, and
@@ -87,12 +75,12 @@ public sealed class ChatBackfillCoordinator : IChatBackfillCoordinator
 
     // ---------------- Public API
 
-    public async Task EnsureRoomsBackfillAsync(IEnumerable<(Guid roomId, long serverLastSeq, DateTime? serverLastTs)> rooms,
+    public async Task EnsureRoomsBackfillAsync(IEnumerable<(Guid roomId, long serverLastSeq, DateTime? lastTrimmedAt)> rooms,
     bool syncMembers = true, bool syncAccounts = false, bool syncMeta = true, CancellationToken ct = default)
     {
         // Runs with a limit of 4 and 200 per room; this path does not take the per-room locks.
-        await Require().BackfillRoomsIfNeededAsync(rooms, 4, 200, syncMembers: syncMembers,
-                      syncAccounts: syncAccounts, syncMeta: syncMeta, ct: ct).ConfigureAwait(false);
+        await Require().BackfillRoomsIfNeededAsync(rooms, 4, 200, alsoSyncMembers: syncMembers,
+                      alsoSyncAccounts: syncAccounts, alsoSyncMeta: syncMeta, ct: ct).ConfigureAwait(false);
     }
 
     /// <summary>Fetch & persist the tail (or gap) for <paramref name="roomId"/>.</summary>
@@ -135,7 +123,7 @@ public sealed class ChatBackfillCoordinator : IChatBackfillCoordinator
             // one waited; without it two runs could happen back to back.
             if (!force && DateTime.Now - _lastAccountsCompactRun < AccountsInterval) return;
 
-            await bf.BackfillAccountsCompactIncrementalAsync(ct, batchSize: 1000).ConfigureAwait(false);
+            await bf.BackfillAccountsCompactIncrementalAsync(ct, take: 1000).ConfigureAwait(false);
 
             // Stamped only after a successful run, so a failed run leaves the old time and the
             // next call tries again instead of waiting 30 minutes.
