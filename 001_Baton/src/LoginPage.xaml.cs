@@ -86,7 +86,8 @@ namespace Baton
                     await DisplayAlert("오류", "애플리케이션 창을 초기화할 수 없습니다.", "확인");
                 }
             }
-            else
+            // A null response means AuthenticateUserAsync has already shown its error alert.
+            else if (response != null)
             {
                 // 서버 메시지 우선, 없으면 기본값
                 var msg = string.IsNullOrWhiteSpace(response?.Message)

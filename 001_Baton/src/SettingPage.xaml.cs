@@ -285,7 +285,7 @@ public partial class SettingPage : ContentPage
         await ClearLocalChatDataAsync(showAlert: false);
 
         // 로그인 관련 설정 초기화
-        string[] keysToClear = { "LogonId", "UsrId", "DeviceId", "SubscriptionId" };
+        string[] keysToClear = { "IsLoggedIn", "LogonId", "UsrId", "DeviceId", "SubscriptionId" };
         // These are the keys LoadDevicesAsync and OnDeleteDeviceClicked read. Once they are gone,
         // those methods stop at the "no login info" alert.
         foreach (var key in keysToClear)
