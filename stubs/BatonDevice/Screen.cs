@@ -109,6 +109,7 @@ internal sealed partial class Screen
     public RealisedItems Realise(ItemsView view)
     {
         var state = _realised.GetValue(view, _ => new RealisedItems());
+        state.Watch(view.ItemsSource);
         var source = view.ItemsSource?.Cast<object?>().ToList() ?? [];
 
         // Reuse the view already made for the same item; make the rest from the template.
@@ -126,6 +127,12 @@ internal sealed partial class Screen
             var itemView = pool.TryGetValue(item, out var queue) && queue.Count > 0
                 ? queue.Dequeue()
                 : Attach(view, CreateFromTemplate(view.ItemTemplate, item, view), item);
+            if (state.Changed.Remove(item))
+            {
+                // A platform binds an added, replaced or moved item's row again.
+                itemView.BindingContext = null;
+                itemView.BindingContext = item;
+            }
             next.Add((item, itemView));
         }
         foreach (var leftover in pool.Values.SelectMany(q => q)) view.RemoveLogicalChild(leftover);
@@ -296,7 +303,24 @@ internal sealed partial class Screen
 
 internal sealed class RealisedItems
 {
+    private System.Collections.Specialized.INotifyCollectionChanged? _source;
+
     public List<(object Item, View View)> Items { get; set; } = [];
+    /// <summary>Items added, replaced or moved since the rows were last made.</summary>
+    public HashSet<object> Changed { get; } = new(ReferenceEqualityComparer.Instance);
+
+    public void Watch(System.Collections.IEnumerable? source)
+    {
+        if (ReferenceEquals(source, _source)) return;
+        if (_source != null) _source.CollectionChanged -= OnChanged;
+        _source = source as System.Collections.Specialized.INotifyCollectionChanged;
+        if (_source != null) _source.CollectionChanged += OnChanged;
+    }
+
+    private void OnChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+    {
+        foreach (var item in e.NewItems?.Cast<object>() ?? []) Changed.Add(item);
+    }
     public View? Header { get; set; }
     public View? Footer { get; set; }
     public View? Empty { get; set; }

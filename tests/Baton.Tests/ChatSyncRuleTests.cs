@@ -100,4 +100,60 @@ public sealed class ChatSyncRuleTests : IDisposable
         await coordinator.EnsureGapBackfillAsync(_room, 1);
         Assert.Equal(1, (await _db.GetOrCreateCursorAsync(_room)).LastSyncServerSeq);
     }
+
+    /// <summary>The server stand-in's own answers, with each request recorded.</summary>
+    private HttpClient Recorded(AppHarness app) =>
+        new(new RecordingHandler(_requests)) { BaseAddress = app.Api.BaseAddress };
+
+    private sealed class RecordingHandler(List<string> requests) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            requests.Add(request.RequestUri!.PathAndQuery);
+            return base.SendAsync(request, ct);
+        }
+    }
+
+    [Fact]
+    public async Task Accounts_sync_pages_by_a_watermark_kept_in_preferences()
+    {
+        await using var app = await AppHarness.StartAsync();
+        var fill = new BackFill(Recorded(app), _db, "kimcs");
+
+        await fill.BackfillAccountsCompactIncrementalAsync(take: 4);
+        Assert.Equal(2, _requests.Count);
+        Assert.DoesNotContain("updatedAfter", _requests[0]);
+        Assert.Equal("이영희", (await _db.FindUserProfileAsync("leeyh"))!.DisplayName);
+        Assert.Equal("JUNGDH", (await _db.FindUserProfileAsync("jungdh"))!.UsrId);
+        var mark = Preferences.Get("AccountsCompactUpdatedAfter", DateTime.MinValue);
+        Assert.Equal(new DateTime(2025, 5, 1, 5, 0, 0).AddTicks(1), mark);
+
+        // Nothing newer: one request from the watermark; then only the renamed account comes.
+        await fill.BackfillAccountsCompactIncrementalAsync(take: 4);
+        Assert.Contains("updatedAfter=", _requests[2]);
+        lock (app.State.Sync)
+        {
+            var park = app.State.FindAccount("parkjh")!;
+            park.Name = "박지훈(인사)";
+            park.UpdateAt = DateTime.UtcNow;
+        }
+        await fill.BackfillAccountsCompactIncrementalAsync(take: 4);
+        Assert.Equal(4, _requests.Count);
+        Assert.Equal("박지훈(인사)", (await _db.FindUserProfileAsync("parkjh"))!.DisplayName);
+    }
+
+    [Fact]
+    public async Task Coordinator_syncs_accounts_at_most_every_30_minutes_unless_forced()
+    {
+        await using var app = await AppHarness.StartAsync();
+        var coordinator = new ChatBackfillCoordinator(Recorded(app), _db);
+        await coordinator.InitializeForUserAsync("kimcs");
+
+        await coordinator.EnsureAccountsCompactAsync();
+        Assert.Single(_requests);
+        await coordinator.EnsureAccountsCompactAsync();
+        Assert.Single(_requests);
+        await coordinator.EnsureAccountsCompactAsync(force: true);
+        Assert.Equal(2, _requests.Count);
+    }
 }

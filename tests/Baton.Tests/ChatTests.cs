@@ -1,0 +1,106 @@
+using Baton.SQLite;
+using Baton.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Baton.Tests;
+
+public sealed class ChatTests
+{
+    private static readonly Guid Dm = Guid.Parse("7b1e2c3d-4f50-4a61-8b72-93a4b5c6d7e8");
+    private static readonly Guid Group = Guid.Parse("1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5");
+
+    private static async Task<AppHarness> StartWithOlderGroupMessagesAsync()
+    {
+        var app = await AppHarness.StartAsync();
+        for (var i = 1; i <= 40; i++)
+            await app.SendAsAsync("leeyh", Group, $"공지 {i:00}");
+        return app;
+    }
+
+    private static string Rooms(string screen) => screen[screen.IndexOf("CollectionView RoomsView")..];
+
+    [Fact]
+    public async Task Chat_list_shows_rooms_with_previews_and_unread_counts_and_follows_new_messages()
+    {
+        await using var app = await AppHarness.StartAsync();
+        await app.LoginToHomeAsync();
+
+        await app.Run("tab 채팅");
+        var rooms = Rooms(await app.WaitFor("기획감사실 업무방"));
+        Assert.Matches(@"#1 .*\n\s+Label 이영희\n.*\n\s+Label 자료 메일로 보내드렸습니다. 확인 부탁드립니다.\n\s+Label 1\n\s+#2", rooms);
+        Assert.Contains("Label 모두 수고 많으셨습니다.", rooms);
+
+        await app.Run("wait 1");
+        await app.SendAsAsync("parkjh", Group, "오후 회의는 3시입니다.");
+        rooms = Rooms(await app.WaitFor("Label 오후 회의는 3시입니다."));
+        Assert.Matches(@"#1 .*\n\s+Label 기획감사실 업무방\n.*\n\s+Label 오후 회의는 3시입니다.\n\s+Label 1\n\s+#2 .*\n\s+Label 이영희", rooms);
+
+        var chat = await app.Run("select 1");
+        Assert.Contains("=== ChattingPage \"기획감사실 업무방\"", chat);
+    }
+
+    [Fact]
+    public async Task Chat_room_shows_days_and_senders_sends_marks_read_receives_live_and_pages_back()
+    {
+        await using var app = await StartWithOlderGroupMessagesAsync();
+        await app.LoginToHomeAsync();
+        await app.Run("tab 채팅");
+        await app.WaitFor("Label 40");
+
+        var chat = await app.Run("select 1");
+        Assert.Contains("MessagesView: 30 items", chat);
+        Assert.Contains($"Label {DateTime.UtcNow:yyyy.MM.dd}(", chat);
+        Assert.Matches(@"Label leeyh\n\s+Label 공지 40\n", chat);
+
+        await app.Run("type MessageEntry 회의 시작합니다");
+        await app.Run("tap 보내기");
+        chat = await app.WaitFor("Label 회의 시작합니다");
+        Assert.DoesNotContain("Label kimcs", chat);
+        var sent = app.Read(s => s.Messages.Single(m => m.Content == "회의 시작합니다"));
+        Assert.Equal(("kimcs", 46L), (sent.SenderId, sent.ServerSeq));
+        var local = app.Phone.MauiApp.Services.GetRequiredService<SQLiteDbContext>();
+        var stored = (await local.GetRecentMessagesAsync(Group, 1)).Single();
+        Assert.Equal((46L, LocalMessageState.Synced), (stored.ServerSeq, stored.LocalState));
+        await AppHarness.WaitUntil(() => app.Read(s => s.Rooms.Single(r => r.RoomId == Group).Members.Single(m => m.UserId == "kimcs").LastReadServerSeq) == 46);
+
+        await app.SendAsAsync("leeyh", Group, "네 참석하겠습니다");
+        await app.WaitFor("Label 네 참석하겠습니다");
+
+        chat = await app.Run("scroll top");
+        Assert.Contains("MessagesView: 47 items", chat);
+        Assert.Contains("Label 2025.06.09(월)", chat);
+
+        var rooms = Rooms(await app.Run("back"));
+        Assert.Matches(@"#1 .*\n\s+Label 기획감사실 업무방\n.*\n\s+Label 네 참석하겠습니다\n\s+#2", rooms);
+    }
+
+    [Fact]
+    public async Task Talk_view_model_fills_day_groups_from_store_and_delta_follows_live_sends_and_pages_back()
+    {
+        await using var app = await StartWithOlderGroupMessagesAsync();
+        await app.LoginToHomeAsync();
+        await app.SendAsAsync("leeyh", Group, "델타 1");
+        await app.SendAsAsync("leeyh", Group, "델타 2");
+        var talk = app.Phone.MauiApp.Services.GetRequiredService<TalkViewModel>();
+        List<string?> Contents() => app.Phone.InvokeAsync(() => talk.Groups.SelectMany(g => g).Select(m => m.Content).ToList()).Result;
+
+        await talk.EnterAsync(Group);
+        await AppHarness.WaitUntil(() => Contents().Count == 32);
+        Assert.Equal(new[] { "공지 11", "델타 2" }, new[] { Contents()[0], Contents()[^1] });
+
+        await app.SendAsAsync("parkjh", Group, "실시간");
+        await AppHarness.WaitUntil(() => Contents().LastOrDefault() == "실시간");
+        Assert.Single(await app.Phone.InvokeAsync(() => talk.Groups.ToList()));
+
+        await talk.SendAsync("보냅니다");
+        Assert.Equal("kimcs", app.Read(s => s.Messages.Single(m => m.Content == "보냅니다").SenderId));
+
+        Assert.Equal(15, await talk.LoadOlderAsync());
+        await AppHarness.WaitUntil(() => Contents().Count >= 49);
+        var days = await app.Phone.InvokeAsync(() => talk.Groups.Select(g => g.Date.ToString("yyyy-MM-dd")).ToList());
+        Assert.Equal(new[] { "2025-06-09", "2025-06-10", DateTime.UtcNow.ToString("yyyy-MM-dd") }, days);
+        Assert.False(talk.HasMoreOlder);
+        talk.Leave();
+    }
+}
