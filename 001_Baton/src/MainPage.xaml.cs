@@ -24,6 +24,9 @@ public partial class MainPage : ContentPage
         _rt = rt;
         _local = local;
         BindingContext = _vm;
+
+        // A new Shell follows each loading: the people of an earlier session's tap are not shown.
+        Org.Users.Clear();
     }
 
     protected override void OnAppearing()
@@ -33,8 +36,7 @@ public partial class MainPage : ContentPage
         Org.EnsureProfileImageAlive();
         _vm.NotifyProfileImageChanged();
 
-        if (_vm.Departments.Count == 0)
-            _vm.RefreshDepartments(Org.OrgTreeRoot);
+        _vm.RefreshDepartments(Org.OrgTreeRoot);
     }
 
     private void OnDepartmentTapped(object sender, TappedEventArgs e)

@@ -29,6 +29,7 @@ namespace Baton.Loading
         private readonly HttpClient _httpClient;
         private static byte[] _myProfileImageBytes;
         private static string _myProfileImageFilePath;
+        private static string _myProfileLoginId;
 
         public Org(HttpClient httpClient)
         {
@@ -124,6 +125,15 @@ namespace Baton.Loading
         {
             var loginId = Preferences.Get("LogonId", null);
             if (string.IsNullOrEmpty(loginId)) return;
+
+            // After a logout, another login's photo is not kept.
+            if (_myProfileLoginId != loginId)
+            {
+                MyProfileImage = null;
+                _myProfileImageBytes = null;
+                _myProfileImageFilePath = null;
+                _myProfileLoginId = loginId;
+            }
 
             // === 캐시 체크 ===
             // 이미 Image + 파일이 살아있으면 재다운로드 / 재생성 안 함.
