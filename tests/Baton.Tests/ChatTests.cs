@@ -62,10 +62,10 @@ public sealed class ChatTests
         var local = app.Phone.MauiApp.Services.GetRequiredService<SQLiteDbContext>();
         var stored = (await local.GetRecentMessagesAsync(Group, 1)).Single();
         Assert.Equal((46L, LocalMessageState.Synced), (stored.ServerSeq, stored.LocalState));
-        await AppHarness.WaitUntil(() => app.Read(s => s.Rooms.Single(r => r.RoomId == Group).Members.Single(m => m.UserId == "kimcs").LastReadServerSeq) == 46);
 
         await app.SendAsAsync("leeyh", Group, "네 참석하겠습니다");
         await app.WaitFor("Label 네 참석하겠습니다");
+        await AppHarness.WaitUntil(() => app.Read(s => s.Rooms.Single(r => r.RoomId == Group).Members.Single(m => m.UserId == "kimcs").LastReadServerSeq) == 47);
 
         chat = await app.Run("scroll top");
         Assert.Contains("MessagesView: 47 items", chat);
