@@ -6,7 +6,7 @@ namespace Baton.Helpers
     /// </summary>
     public class PinchToZoomContainer : ContentView
     {
-        private double _startScale = 1;
+        private double _scale = 1;
 
         public PinchToZoomContainer()
         {
@@ -21,15 +21,15 @@ namespace Baton.Helpers
 
             if (e.Status == GestureStatus.Started)
             {
-                _startScale = Content.Scale;
+                _scale = Content.Scale;
                 Content.AnchorX = e.ScaleOrigin.X;
                 Content.AnchorY = e.ScaleOrigin.Y;
             }
             else if (e.Status == GestureStatus.Running)
             {
-                // e.Scale is the change since the last update, so it accumulates into the start.
-                _startScale = Math.Max(1, _startScale * e.Scale);
-                Content.Scale = _startScale;
+                // e.Scale is the change since the last update, so it accumulates.
+                _scale = Math.Max(1, _scale * e.Scale);
+                Content.Scale = _scale;
             }
         }
     }
