@@ -6,8 +6,8 @@ namespace Baton.Tests;
 
 public sealed class AccountTests
 {
-    private static readonly Guid Dm = Guid.Parse("7b1e2c3d-4f50-4a61-8b72-93a4b5c6d7e8");
-    private static readonly Guid Group = Guid.Parse("1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5");
+    private static readonly Guid Dm = AppHarness.SeedDm;
+    private static readonly Guid Group = AppHarness.SeedGroup;
 
     [Fact]
     public async Task First_password_change_refuses_a_mismatch_then_stores_the_new_password_and_loads_the_app()

@@ -12,6 +12,10 @@ namespace Baton.Tests;
 /// </summary>
 public sealed class AppHarness : IAsyncDisposable
 {
+    /// <summary>The seed's DM of kimcs and leeyh, and its group room "기획감사실 업무방".</summary>
+    public static readonly Guid SeedDm = Guid.Parse("7b1e2c3d-4f50-4a61-8b72-93a4b5c6d7e8");
+    public static readonly Guid SeedGroup = Guid.Parse("1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5");
+
     public WebApplication Server { get; private set; } = null!;
     public ServerState State { get; private set; } = null!;
     public HttpClient Api { get; private set; } = null!;

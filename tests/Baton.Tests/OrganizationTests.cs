@@ -46,7 +46,7 @@ public sealed class OrganizationTests
         await app.Run("tap 1:1 대화");
         var chat = await app.WaitFor("MessagesView: 4 items");
         Assert.Contains("=== ChattingPage \"이영희\"", chat);
-        foreach (var m in app.Read(s => s.Messages.Where(m => m.RoomId == Guid.Parse("7b1e2c3d-4f50-4a61-8b72-93a4b5c6d7e8")).Select(m => m.Content).ToList()))
+        foreach (var m in app.Read(s => s.Messages.Where(m => m.RoomId == AppHarness.SeedDm).Select(m => m.Content).ToList()))
             Assert.Contains(m, chat);
     }
 

@@ -7,7 +7,7 @@ namespace Baton.Tests;
 
 public sealed class SettingsTests
 {
-    private static readonly Guid Group = Guid.Parse("1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5");
+    private static readonly Guid Group = AppHarness.SeedGroup;
 
     [Fact]
     public async Task Settings_checks_the_latest_version_and_deletes_other_devices_but_not_this_one()
