@@ -21,6 +21,8 @@ public sealed class AppHarness : IAsyncDisposable
     public HttpClient Api { get; private set; } = null!;
     public Phone Phone { get; private set; } = null!;
     public string DataDir { get; } = Directory.CreateTempSubdirectory("baton-phone-").FullName;
+    /// <summary>Each request the server answered, as "path status".</summary>
+    public List<string> Requests { get; } = new();
 
     public static async Task<AppHarness> StartAsync(Action<ServerState>? seed = null)
     {
@@ -28,6 +30,7 @@ public sealed class AppHarness : IAsyncDisposable
         h.Server = BatonServerApp.Create([], "http://127.0.0.1:0");
         h.State = h.Server.State;
         seed?.Invoke(h.State);
+        h.Server.Use(async (ctx, next) => { await next(); lock (h.Requests) h.Requests.Add($"{ctx.Request.Path} {ctx.Response.StatusCode}"); });
         await h.Server.StartAsync();
         var url = h.Server.Urls.First() + "/";
         h.Api = new HttpClient { BaseAddress = new Uri(url) };

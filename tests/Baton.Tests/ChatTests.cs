@@ -1,3 +1,4 @@
+using Baton.Realtime;
 using Baton.SQLite;
 using Baton.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,6 +9,7 @@ namespace Baton.Tests;
 public sealed class ChatTests
 {
     private static readonly Guid Group = AppHarness.SeedGroup;
+    private static readonly Guid Dm = AppHarness.SeedDm;
 
     private static async Task<AppHarness> StartWithOlderGroupMessagesAsync()
     {
@@ -72,6 +74,54 @@ public sealed class ChatTests
 
         var rooms = Rooms(await app.Run("back"));
         Assert.Matches(@"#1 .*\n\s+Label 기획감사실 업무방\n.*\n\s+Label 네 참석하겠습니다\n\s+#2", rooms);
+    }
+
+    [Fact]
+    public async Task Chat_room_fills_in_messages_missed_while_the_connection_was_down()
+    {
+        await using var app = await AppHarness.StartAsync();
+        await app.LoginToHomeAsync();
+        await app.Run("tab 채팅");
+        await app.WaitFor("기획감사실 업무방");
+        await app.Run("select 1");
+        await app.WaitFor("MessagesView: 4 items");
+
+        var rt = app.Phone.MauiApp.Services.GetRequiredService<BatonChat>();
+        await rt.DisconnectAsync();
+        await app.SendAsAsync("leeyh", Dm, "놓친 메시지 1");
+        await app.SendAsAsync("leeyh", Dm, "놓친 메시지 2");
+        await rt.ConnectAsync(new Uri(app.Api.BaseAddress!, "chatHub").ToString());
+        await rt.JoinRoomAsync(Dm);
+        await app.SendAsAsync("leeyh", Dm, "다시 연결됨");
+
+        var chat = await app.WaitFor("MessagesView: 7 items");
+        Assert.Matches(@"놓친 메시지 1\n(.|\n)*놓친 메시지 2\n(.|\n)*다시 연결됨\n", chat);
+        var local = app.Phone.MauiApp.Services.GetRequiredService<SQLiteDbContext>();
+        Assert.Equal(new long[] { 1, 2, 3, 4, 5, 6, 7 }, (await local.GetRecentMessagesAsync(Dm)).Select(m => m.ServerSeq));
+        Assert.Equal(7, (await local.GetOrCreateCursorAsync(Dm)).LastSyncServerSeq);
+    }
+
+    [Fact]
+    public async Task Start_up_stores_room_members_and_meta_and_a_second_start_finds_them_unchanged()
+    {
+        await using var app = await AppHarness.StartAsync();
+        await app.LoginToHomeAsync();
+
+        var store = new global::SQLite.SQLiteAsyncConnection(Path.Combine(FileSystem.AppDataDirectory, "baton.db3"));
+        var members = (await store.Table<RoomMemberLocal>().ToListAsync()).ToLookup(m => m.RoomId, m => m.UserId);
+        foreach (var room in app.Read(s => s.Rooms.ToList()))
+            Assert.Equal(room.Members.Select(m => m.UserId).Order(), members[room.RoomId].Order());
+        var local = app.Phone.MauiApp.Services.GetRequiredService<SQLiteDbContext>();
+        Assert.Equal("이영희", await local.ResolveDmPeerDisplayNameAsync(Dm, "kimcs"));
+        await store.CloseAsync();
+
+        var before = app.Requests.Count;
+        await app.RestartPhoneAsync();
+        await app.WaitFor("Tabs: [홈]", 60);
+        List<string> synced;
+        lock (app.Requests) synced = app.Requests.Skip(before).Where(r => r.Contains("/meta ") || r.Contains("/members ")).ToList();
+        Assert.Equal(4, synced.Count);
+        Assert.All(synced, r => Assert.EndsWith(" 304", r));
     }
 
     [Fact]

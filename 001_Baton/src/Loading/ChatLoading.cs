@@ -45,7 +45,7 @@ namespace Baton.Loading
 
         /// <summary>
         /// 메인 채팅 초기 로더(모바일):
-        /// 1) compact로 가벼운 방 메타/멤버 ETag 수집
+        /// 1) compact로 가벼운 방 요약 수집 (메타/멤버는 백필이 로컬 ETag로 동기화)
         /// 2) Case A(서버>로컬) / Case B(서버==로컬) 즉시 백필
         /// 3) 로컬>서버 Outbox 재전송
         /// </summary>
@@ -65,15 +65,10 @@ namespace Baton.Loading
 
             foreach (var r in rooms)
             {
-                // Room meta, ETags and summary are written for every returned room before any
-                // backfill starts, so the backfill compares against the server values just
-                // fetched.
+                // Room meta and summary are written for every returned room before any backfill
+                // starts. The ETags are left to the backfill, which stores those of the meta and
+                // members it reads, so it asks for what changed since then.
                 await _local.UpsertRoomMetaAsync(r.RoomId, 0, null, r.UpdatedAt).ConfigureAwait(false);
-                // A blank ETag is skipped, which keeps any value already stored locally.
-                if (!string.IsNullOrWhiteSpace(r.MetaEtag))
-                    await _local.SetRoomMetaEtagAsync(r.RoomId, r.MetaEtag!).ConfigureAwait(false);
-                if (!string.IsNullOrWhiteSpace(r.MembersEtag))
-                    await _local.SetRoomMembersEtagAsync(r.RoomId, r.MembersEtag!).ConfigureAwait(false);
 
                 await _local.UpsertRoomAsync(new RoomLocal       // ← 서버 요약 막대기 저장
                 {

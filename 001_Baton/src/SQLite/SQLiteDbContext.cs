@@ -280,7 +280,11 @@ public sealed class SQLiteDbContext
             await TouchRoomFromMessageAsync(m.RoomId, m.Content, m.ServerSeq, m.CreatedAt ?? DateTime.Now)
                 .ConfigureAwait(false);
 
-            await UpdateSyncCursorAsync(m.RoomId, m.ServerSeq).ConfigureAwait(false);
+            // The sync cursor means everything up to it is stored, so a received message moves it
+            // only when it is the next one; after a gap it stays for the backfill to fill.
+            var cursor = await GetOrCreateCursorAsync(m.RoomId).ConfigureAwait(false);
+            if (m.ServerSeq == cursor.LastSyncServerSeq + 1)
+                await UpdateSyncCursorAsync(m.RoomId, m.ServerSeq).ConfigureAwait(false);
         }
         catch (Exception e)
         {

@@ -128,7 +128,7 @@ namespace Baton.SQLite
         /// This is the boundary the delta request sends as after, so only messages with a greater
         /// ServerSeq are fetched.
         /// </summary>
-        public long LastSyncServerSeq { get; set; } = 0; // 로컬이 마지막으로 본 시퀀스
+        public long LastSyncServerSeq { get; set; } = 0; // 로컬에 빠짐없이 저장된 마지막 시퀀스
         /// <summary>
         /// This cursor is kept apart from the sync cursor: a message can be synced without being
         /// read.
