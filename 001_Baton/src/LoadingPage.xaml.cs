@@ -116,8 +116,8 @@ public partial class LoadingPage : ContentPage
             if (app != null && app.Windows.Count > 0 && app.Windows[0] != null)
             {
                 // This runs after the awaited alert, on the UI thread, so it sets the page
-                // directly instead of posting.
-                app.Windows[0].Page = new LoginPage(_httpClient, _local);
+                // directly instead of posting. Wrapped as at start-up, so login can push pages.
+                app.Windows[0].Page = new NavigationPage(new LoginPage(_httpClient, _local));
             }
         }
     }

@@ -47,7 +47,8 @@ public partial class MainPage : ContentPage
         _vm.RefreshDepartments(Org.OrgTreeRoot);
 
         Org.Users.Clear();
-        foreach (var user in Org.AllUsers.Where(u => u.Dept == dept.Name))
+        // A team node lists the people of its parent department whose team it is ("기획" + "팀").
+        foreach (var user in Org.AllUsers.Where(u => u.Dept == dept.Name || (u.Dept == dept.ParentDisplayName && u.Team + "팀" == dept.Name)))
             Org.Users.Add(user);
     }
 

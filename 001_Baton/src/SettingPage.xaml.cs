@@ -236,7 +236,7 @@ public partial class SettingPage : ContentPage
     {
         try
         {
-            await Launcher.OpenAsync(new Uri("https://org.county.example:7729"));
+            await Launcher.OpenAsync(new Uri(_downloadUrl!));
         }
         catch (Exception ex)
         {

@@ -79,7 +79,7 @@ public sealed class AccountTests
     }
 
     [Fact]
-    public async Task Closing_the_device_manager_returns_to_login()
+    public async Task Closing_the_device_manager_returns_to_a_login_that_opens_the_first_password_change()
     {
         await using var app = await AppHarness.StartAsync();
         await app.LoginAsync("jungdh", "jungdh1234!");
@@ -89,5 +89,8 @@ public sealed class AccountTests
         await app.AnswerAsync("장치 관리가 취소되었습니다.");
         Assert.StartsWith("=== LoginPage", app.Phone.Screen());
         Assert.Equal("3f6c1a52-8d4e-4b1f-9a7e-2c5d0b8e41a7", app.Read(s => Assert.Single(s.Devices, d => d.LogonId == "jungdh").DeviceId));
+
+        await app.LoginAsync("choims", "choims1234!");
+        await app.WaitFor("=== FirstTimePasswordChangePage");
     }
 }

@@ -21,6 +21,7 @@ public sealed class OrganizationTests
         Assert.Contains("#2 Label 기획팀 (tap)\n  #3 Label 감사팀 (tap)\n  #4 Label 행정복지국", expanded);
         Assert.Contains("CollectionView: 3 items\n  #1 Label 김철수 (tap)\n     Label 팀장 (tap)\n  #2 Label 이영희 (tap)", expanded);
         Assert.Contains("#3 Label 강서연 (tap)", expanded);
+        Assert.Contains("CollectionView: 2 items\n  #1 Label 김철수 (tap)\n     Label 팀장 (tap)\n  #2 Label 이영희 (tap)", await app.Run("tap 기획팀"));
 
         await app.Run("tap 이영희");
         var detail = await app.WaitFor("ProfileImage: (image from stream)");

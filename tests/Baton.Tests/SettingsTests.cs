@@ -25,6 +25,8 @@ public sealed class SettingsTests
         screen = await app.Run("tap 최신 버전 확인");
         Assert.Contains("Label 1.1.0 (Build 2)\nLabel 상태:\nLabel 업데이트 가능", screen);
         Assert.Contains("Button [다운로드 / 업데이트]\n", screen);
+        await app.Run("tap 다운로드 / 업데이트");
+        Assert.Equal(app.Read(s => s.Versions.Single(v => v.Version == "1.1.0").DownloadUrl), Assert.Single(app.Phone.Launched));
 
         await app.Run("tap 삭제 1");
         await app.AnswerAsync("현재 사용 중인 장치는 앱에서 삭제할 수 없습니다.");
