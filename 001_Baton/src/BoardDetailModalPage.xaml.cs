@@ -249,7 +249,12 @@ public partial class BoardDetailModalPage : ContentPage
 
             var appDataDirectory = FileSystem.Current.AppDataDirectory;
 
-            string downloadPath = CombineWithinFolder("/storage/emulated/0/Download", vName);
+#if ANDROID
+            string downloadPath = CombineWithinFolder(Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads)!.AbsolutePath, vName);
+#else
+            // Other platforms have no shared Download folder, so the file goes to the app's own.
+            string downloadPath = CombineWithinFolder(appDataDirectory, vName);
+#endif
             File.WriteAllBytes(downloadPath, fileBytes);
             await DisplayAlert("완료", "다운로드 완료: " + downloadPath, "확인");
         }

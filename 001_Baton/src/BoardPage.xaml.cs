@@ -151,11 +151,18 @@ namespace Baton
         {
             try
             {
-                string url = $"Baton/LoadMoreBoardData?boardSeq={boardSeq}&offset={_currentOffset}&limit={PageSize}";
+                int offset = _currentOffset;
+                string url = $"Baton/LoadMoreBoardData?boardSeq={boardSeq}&offset={offset}&limit={PageSize}";
                 HttpResponseMessage response = await _httpClient.GetAsync(url);
                 response.EnsureSuccessStatusCode();
                 var jsonString = await response.Content.ReadAsStringAsync();
                 var items = JsonSerializer.Deserialize<List<BoardDataDto>>(jsonString, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+
+                // A page that arrives after the tab changed, the list was reloaded or another
+                // request already loaded this offset is dropped, so no page is shown twice or in
+                // another board's list.
+                if (boardSeq != _selectedBoardSeq || offset != _currentOffset)
+                    return;
                 
                 // 로딩 전 더보기 버튼 제거
                 RemoveLoadMoreButton();

@@ -22,7 +22,6 @@ public sealed class PhoneCommandException(string message) : Exception(message);
 
 public sealed partial class Phone : IAsyncDisposable
 {
-    public const string DownloadFolder = "/storage/emulated/0/Download";
     public static readonly TimeSpan DefaultWaitFor = TimeSpan.FromSeconds(20);
 
     private static readonly HttpActivity Http = HttpActivity.Start();
@@ -83,9 +82,6 @@ public sealed partial class Phone : IAsyncDisposable
             dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".baton-device");
         dataDir = Directory.CreateDirectory(dataDir).FullName;
         output ??= Console.WriteLine;
-
-        try { Directory.CreateDirectory(DownloadFolder); }
-        catch (Exception e) { output($"[phone] cannot create {DownloadFolder}: {e.Message}"); }
 
         var phone = new Phone(dataDir, output);
         DeviceServices.Install(dataDir, phone._requests);
