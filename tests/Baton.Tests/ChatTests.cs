@@ -102,6 +102,24 @@ public sealed class ChatTests
     }
 
     [Fact]
+    public async Task Without_the_server_the_list_and_room_tell_their_failures_and_the_room_shows_its_stored_messages()
+    {
+        await using var app = await AppHarness.StartAsync();
+        await app.LoginToHomeAsync();
+        await app.Run("tab 채팅");
+        await app.WaitFor("기획감사실 업무방");
+        await app.Phone.MauiApp.Services.GetRequiredService<BatonChat>().DisconnectAsync();
+        await app.Server.StopAsync();
+
+        await app.Run("refresh");
+        await app.AnswerAsync("채팅방 목록 로딩 실패");
+        Assert.Contains("MessagesView: 4 items", await app.Run("select 1"));
+        await app.Run("type MessageEntry 연결 없음");
+        await app.Run("tap 보내기");
+        await app.AnswerAsync("메시지 전송 실패");
+    }
+
+    [Fact]
     public async Task Start_up_stores_room_members_and_meta_and_a_second_start_finds_them_unchanged()
     {
         await using var app = await AppHarness.StartAsync();
@@ -150,6 +168,44 @@ public sealed class ChatTests
         var days = await app.Phone.InvokeAsync(() => talk.Groups.Select(g => g.Date.ToString("yyyy-MM-dd")).ToList());
         Assert.Equal(new[] { "2025-06-09", "2025-06-10", DateTime.UtcNow.ToString("yyyy-MM-dd") }, days);
         Assert.False(talk.HasMoreOlder);
+        talk.Leave();
+
+        // Entering again pages back again.
+        await talk.EnterAsync(Group);
+        Assert.Equal(19, await talk.LoadOlderAsync());
+        talk.Leave();
+    }
+
+    /// <summary>Sends a message as leeyh after the delta's answer is in and before the app reads it.</summary>
+    private sealed class SendDuringDelta(Func<Task> send) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            if (request.RequestUri!.AbsolutePath.EndsWith("/delta")) await send();
+            return response;
+        }
+    }
+
+    [Fact]
+    public async Task Talk_view_model_shows_a_message_sent_during_its_delta_and_reports_a_failed_enter_and_send()
+    {
+        await using var app = await AppHarness.StartAsync();
+        await app.LoginToHomeAsync();
+        var services = app.Phone.MauiApp.Services;
+        var rt = services.GetRequiredService<BatonChat>();
+        var delivered = new TaskCompletionSource();
+        rt.MessageReceived += m => { if (m.Content == "델타 중") delivered.TrySetResult(); };
+        var api = new HttpClient(new SendDuringDelta(async () => { await app.SendAsAsync("leeyh", Dm, "델타 중"); await delivered.Task; })) { BaseAddress = app.Api.BaseAddress };
+        var talk = new TalkViewModel(services.GetRequiredService<SQLiteDbContext>(), rt, api, services.GetRequiredService<RoomsViewModel>());
+
+        await talk.EnterAsync(Dm);
+        await AppHarness.WaitUntil(() => app.Phone.InvokeAsync(() => talk.Groups.SelectMany(g => g).Any(m => m.Content == "델타 중")).Result);
+
+        await rt.DisconnectAsync();
+        await app.Server.StopAsync();
+        await Assert.ThrowsAsync<HttpRequestException>(() => talk.SendAsync("안 보내짐"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => talk.EnterAsync(Group));
         talk.Leave();
     }
 }

@@ -126,10 +126,15 @@ public partial class ChattingPage : ContentPage, IQueryAttributable
         }
 
         // 2. 실시간 연결 (await)
-        if (!_rt.IsConnected)
-            await _rt.ConnectAsync($"{new Uri(_api.BaseAddress!, "chatHub")}");
+        // Without a connection or join the page keeps the stored messages and the backfill below.
+        try
+        {
+            if (!_rt.IsConnected)
+                await _rt.ConnectAsync($"{new Uri(_api.BaseAddress!, "chatHub")}");
 
-        await _rt.JoinRoomAsync(_roomId);
+            await _rt.JoinRoomAsync(_roomId);
+        }
+        catch (Exception) { /* ignore */ }
 
         // Safe to call again after OnAppearing because of the _wiredRealtime guard.
         WireRealtimeHandlerOnce_Page();
@@ -307,7 +312,15 @@ public partial class ChattingPage : ContentPage, IQueryAttributable
         var text = MessageEntry.Text?.Trim();
         if (string.IsNullOrEmpty(text)) return;
 
-        await _rt.SendAsync(_roomId, text);
+        try
+        {
+            await _rt.SendAsync(_roomId, text);
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("오류", "메시지 전송 실패: " + ex.Message, "확인");
+            return;
+        }
         MessageEntry.Text = string.Empty;
 
         if (Messages.Count > 0)
@@ -351,10 +364,9 @@ public partial class ChattingPage : ContentPage, IQueryAttributable
         // trigger paging or read marks.
         if (firstEnter == true) return;
 
-        // The sticky header uses the first visible index from the previous event, before it is
-        // updated below, so it trails the view by one event.
-        if (_lastFirstVisibleIndex >= 0 && _lastFirstVisibleIndex < Messages.Count)
-            UpdateStickyHeader(Messages[_lastFirstVisibleIndex].CreatedAt);
+        // The sticky header shows the date of the message now at the top of the view.
+        if (e.FirstVisibleItemIndex >= 0 && e.FirstVisibleItemIndex < Messages.Count)
+            UpdateStickyHeader(Messages[e.FirstVisibleItemIndex].CreatedAt);
         else
             HideStickyHeader();
 

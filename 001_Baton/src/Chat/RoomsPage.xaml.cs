@@ -47,6 +47,7 @@ public partial class RoomsPage : ContentPage
         }
         catch (Exception ex)
         {
+            await DisplayAlert("오류", "채팅방 목록 로딩 실패: " + ex.Message, "확인");
         }
     }
 
@@ -71,6 +72,10 @@ public partial class RoomsPage : ContentPage
             // ★ 새로고침 후에도 보이는 방에 대해 실시간 구독 보강
             await _vm.EnsureRealtimeForVisibleRoomsAsync(_api);
         }
+        catch (Exception ex)
+        {
+            await DisplayAlert("오류", "채팅방 목록 로딩 실패: " + ex.Message, "확인");
+        }
         finally
         {
             if (sender is RefreshView rv) rv.IsRefreshing = false;
@@ -89,6 +94,7 @@ public partial class RoomsPage : ContentPage
         }
         catch (Exception ex)
         {
+            await DisplayAlert("오류", "채팅방 목록 로딩 실패: " + ex.Message, "확인");
         }
     }
 
@@ -110,6 +116,7 @@ public partial class RoomsPage : ContentPage
         }
         catch (Exception ex)
         {
+            await DisplayAlert("오류", "채팅방 이동 실패: " + ex.Message, "확인");
         }
     }
     //채팅방 생성

@@ -134,8 +134,10 @@ namespace Baton.Realtime
                         CreatedAt = payload.createdAt,
                     };
                     // Stored before the event is raised, so a subscriber that reads the local DB
-                    // already finds the message.
-                    await _local.UpsertFromReceiveAsync(dto).ConfigureAwait(false);
+                    // already finds the message. A failed store still reaches the subscribers; the
+                    // sync cursor then stays behind it, so the room's backfill stores it later.
+                    try { await _local.UpsertFromReceiveAsync(dto).ConfigureAwait(false); }
+                    catch (Exception) { }
                     MessageReceived?.Invoke(dto);
                 }
                 catch (Exception ex)
@@ -149,7 +151,9 @@ namespace Baton.Realtime
                 try
                 {
                     // Iterates a snapshot because JoinRoomAsync adds to the set while looping.
-                    foreach (var rid in _joined.ToArray())
+                    Guid[] rooms;
+                    lock (_joined) rooms = _joined.ToArray();
+                    foreach (var rid in rooms)
                     {
                         try { await JoinRoomAsync(rid).ConfigureAwait(false); }
                         catch (Exception e) { }
@@ -218,7 +222,7 @@ namespace Baton.Realtime
                 await _hub.InvokeAsync("JoinRoom", roomId.ToString(), ct).ConfigureAwait(false);
                 // Tracked only after the server accepted the join, so only confirmed rooms are
                 // rejoined after reconnect.
-                _joined.Add(roomId);
+                lock (_joined) _joined.Add(roomId);
             }
             catch (Exception ex)
             {
@@ -234,13 +238,13 @@ namespace Baton.Realtime
                 if (_hub.State is not HubConnectionState.Connected)
                 {
                     // Removed even when offline so the room is not rejoined on the next reconnect.
-                    _joined.Remove(roomId); // 연결 없을 때도 그룹 상태 정리
+                    lock (_joined) _joined.Remove(roomId); // 연결 없을 때도 그룹 상태 정리
                     return;
                 }
                 await _hub.InvokeAsync("LeaveRoom", roomId.ToString(), ct).ConfigureAwait(false);
-                _joined.Remove(roomId);
+                lock (_joined) _joined.Remove(roomId);
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { throw; }
         }
 
         /// <summary>HTTP POST ChatRelay/send → 응답 Ack → 로컬 DB 반영</summary>

@@ -66,7 +66,9 @@ public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
         // 이전 작업 취소 + 새 CTS (Linked로 상위 토큰까지 연결)
         _enterCts?.Cancel();
         // Cancelling the previous source first stops an earlier EnterAsync that is still running;
-        // the new source is linked so that either the caller's token or Leave can stop this run.
+        // disposing it drops its link to the earlier caller's token. The new source is linked so
+        // that either the caller's token or Leave can stop this run.
+        _enterCts?.Dispose();
         _enterCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var token = _enterCts.Token;
 
@@ -82,18 +84,19 @@ public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
             // 1) 로컬 캐시 채우기
             await LoadRecentFromLocalAsync(roomId, 30, token).ConfigureAwait(false);
 
-            // 2) 서버 연결/JoinRoom (MessageReceived는 여기서 붙이지 않음)
+            // The handler is wired before the join, so a message sent while the delta below is
+            // fetched is shown even when the delta's snapshot predates it.
+            WireRealtimeHandlerOnce();
+
+            // 2) 서버 연결/JoinRoom
             await EnsureRealtimeConnectedAsync(token).ConfigureAwait(false);
             // The join happens before the delta fetch, which leaves no gap between the REST
-            // snapshot and live delivery. A message can arrive both ways, and the realtime handler
-            // skips a ServerSeq its group already holds.
+            // snapshot and live delivery. A message can arrive both ways; the realtime handler
+            // skips a ServerSeq its group already holds, and so does the delta.
             await JoinRoomInternalAsync(roomId, token).ConfigureAwait(false);
 
             // 3) 델타: 마지막 본 시퀀스 이후 REST로 보충
             await FetchAndApplyDeltaAsync(roomId, token).ConfigureAwait(false);
-
-            // 4) 이 시점에 한 번만 핸들러 연결
-            WireRealtimeHandlerOnce();
         }
         catch (OperationCanceledException)
         {
@@ -101,6 +104,7 @@ public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
         }
         catch (Exception ex)
         {
+            throw;
         }
         finally
         {
@@ -135,8 +139,10 @@ public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
         });
 
         // This assumes the local query returns messages oldest first. For an empty room it stays
-        // null, and LoadOlderAsync then tries to recover the boundary from Groups.
+        // null, and LoadOlderAsync then tries to recover the boundary from Groups. Paging starts
+        // again for the room now entered.
         _oldestLoadedSeq = recent.FirstOrDefault()?.ServerSeq;
+        HasMoreOlder = true;
     }
 
 
@@ -222,12 +228,15 @@ public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
                         DeletedAt = dtoMsg.DeletedAt,
                     };
 
-                    // 날짜 그룹에 넣기(정렬 유지 위해 끝에 추가; 실시간 수신은 별도 핸들러에서)
+                    // 날짜 그룹에 넣기(실시간 수신은 별도 핸들러에서)
                     var g = GetOrAddGroup(DateOnly.FromDateTime(row.CreatedAt));
-                    // Appending only keeps order while every delta message is newer than what the
-                    // group already holds. The local cache page loaded earlier is expected to end
-                    // before the cursor.
-                    g.Add(row);
+                    // A live copy that arrived during the fetch is kept, and a delta row goes in
+                    // before any newer live message, so the group stays in sequence order. The
+                    // local cache page loaded earlier is expected to end before the cursor.
+                    if (g.Any(x => x.ServerSeq == row.ServerSeq)) continue;
+                    var at = g.Count;
+                    while (at > 0 && g[at - 1].ServerSeq > row.ServerSeq) at--;
+                    g.Insert(at, row);
                 }
 
                 // oldest 경계 갱신
@@ -422,6 +431,7 @@ public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
         }
         catch (Exception ex)
         {
+            throw;
         }
     }
 
@@ -456,6 +466,7 @@ public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
         }
         catch (Exception ex)
         {
+            throw;
         }
     }
 
