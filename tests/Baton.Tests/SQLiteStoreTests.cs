@@ -78,6 +78,16 @@ public sealed class SQLiteStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task A_second_message_queued_before_the_first_ack_gets_its_own_preview()
+    {
+        await _db.EnqueueOutboxAsync(_room, "t4", "one");
+        await _db.EnqueueOutboxAsync(_room, "t5", "two");
+
+        Assert.Equal(2, (await _db.DequeuePendingAsync()).Count);
+        Assert.Equal(new[] { "one", "two" }, (await _db.GetRecentMessagesAsync(_room)).Select(m => m.Content).Order());
+    }
+
+    [Fact]
     public async Task Failed_send_stays_in_the_outbox_and_marks_the_preview_failed()
     {
         await _db.EnqueueOutboxAsync(_room, "t3", "hi");

@@ -81,9 +81,12 @@ public sealed class SQLiteDbContext
             await _db.CreateTablesAsync(CreateFlags.None, typeof(RoomLocal), typeof(RoomMemberLocal), typeof(MessageLocal), typeof(RoomCursorLocal), typeof(OutboxLocal), typeof(AttachmentLocal), typeof(UserProfileLocal), typeof(ChatDayIndexLocal), typeof(KvLocal));
 
             // These unique indexes make the database reject a second row with the same server id,
-            // the same (RoomId, ServerSeq) or the same ClientTempId.
+            // the same (RoomId, ServerSeq) or the same ClientTempId. Sending previews all have
+            // ServerSeq 0, so the sequence index covers only numbered rows; the earlier index over
+            // every row is dropped.
             await _db.ExecuteAsync("CREATE UNIQUE INDEX IF NOT EXISTS IX_Msg_MessageId ON MessageLocal(MessageIdStr);");
-            await _db.ExecuteAsync("CREATE UNIQUE INDEX IF NOT EXISTS IX_Msg_Room_Seq ON MessageLocal(RoomId, ServerSeq);");
+            await _db.ExecuteAsync("DROP INDEX IF EXISTS IX_Msg_Room_Seq;");
+            await _db.ExecuteAsync("CREATE UNIQUE INDEX IF NOT EXISTS IX_Msg_Room_ServerSeq ON MessageLocal(RoomId, ServerSeq) WHERE ServerSeq > 0;");
             await _db.ExecuteAsync("CREATE UNIQUE INDEX IF NOT EXISTS IX_Msg_TempId ON MessageLocal(ClientTempId);");
 
             await _db.ExecuteAsync("CREATE INDEX IF NOT EXISTS IX_Msg_Room_Ts ON MessageLocal(RoomId, CreatedAt);");
