@@ -117,7 +117,8 @@ public sealed class ChatSyncRuleTests : IDisposable
     [Fact]
     public async Task Accounts_sync_pages_by_a_watermark_kept_in_preferences()
     {
-        await using var app = await AppHarness.StartAsync();
+        // jungdh shares choims's update time, and the first page ends at choims.
+        await using var app = await AppHarness.StartAsync(s => s.FindAccount("jungdh")!.UpdateAt = s.FindAccount("choims")!.UpdateAt);
         var fill = new BackFill(Recorded(app), _db, "kimcs");
 
         await fill.BackfillAccountsCompactIncrementalAsync(take: 4);

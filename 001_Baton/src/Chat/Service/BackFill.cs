@@ -117,7 +117,8 @@ namespace Baton.Chat.Service
                 .ThenByDescending(r => r.serverLastSeq)
                 .ToList();
 
-            using var throttler = new SemaphoreSlim(maxDegreeOfParallelism);
+            // Not disposed: after a cancelled wait the rooms already running still release it.
+            var throttler = new SemaphoreSlim(maxDegreeOfParallelism);
             var tasks = new List<Task>(ordered.Count);
 
             foreach (var r in ordered)
@@ -289,9 +290,12 @@ namespace Baton.Chat.Service
 
                     maxUpdate = rows.Max(r => r.UpdateAt);
                     // One tick is added so the next request excludes the newest row already
-                    // stored; rows sharing that exact UpdateAt but left off this page are not
-                    // requested again.
-                    updatedAfter= maxUpdate.AddTicks(1);
+                    // stored. A full page may end inside a run of rows sharing that UpdateAt, so
+                    // the next request starts one tick before it and fetches the run again; only
+                    // a full page that is all one run moves past it.
+                    updatedAfter = rows.Count == take && rows.Min(r => r.UpdateAt) < maxUpdate
+                        ? maxUpdate.AddTicks(-1)
+                        : maxUpdate.AddTicks(1);
                     // The watermark is saved after each page, so an interrupted run resumes from
                     // the last stored page.
                     Preferences.Set("AccountsCompactUpdatedAfter", updatedAfter);
