@@ -1,3 +1,4 @@
+using Baton.Model.Bundles;
 using Baton.Model.Contracts;
 using Xunit;
 
@@ -8,7 +9,8 @@ public sealed class OrganizationTests
     [Fact]
     public async Task Home_shows_my_profile_and_departments_and_a_tapped_person_opens_with_data_and_photo()
     {
-        await using var app = await AppHarness.StartAsync();
+        // A person whose id merely starts with the login id, listed first, is not my profile.
+        await using var app = await AppHarness.StartAsync(s => s.Users.Insert(0, new UserModel { UserId = "KIMCSA_009", UserName = "김철상", Dept = "도로과" }));
         var home = await app.LoginToHomeAsync();
 
         Assert.Contains("Label 김철수\nLabel 기획감사실", home);

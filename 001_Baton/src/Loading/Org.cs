@@ -77,7 +77,7 @@ namespace Baton.Loading
 
         private static async Task LoadOrgAsync(HttpClient http)
         {
-            var response = await http.GetAsync("Baton/DeployOrgTree");
+            using var response = await http.GetAsync("Baton/DeployOrgTree");
             if (!response.IsSuccessStatusCode) return;
 
             var json = await response.Content.ReadAsStringAsync();
@@ -94,7 +94,7 @@ namespace Baton.Loading
 
         private static async Task LoadUsersAsync(HttpClient http)
         {
-            var response = await http.GetAsync("Baton/AllDeployUsers");
+            using var response = await http.GetAsync("Baton/AllDeployUsers");
             if (!response.IsSuccessStatusCode) return;
 
             var json  = await response.Content.ReadAsStringAsync();
@@ -110,10 +110,10 @@ namespace Baton.Loading
             if (!string.IsNullOrEmpty(loginId) && AllUsers.Count > 0)
             {
                 var upper = loginId.ToUpperInvariant();
-                // The first user whose UserId starts with the upper-cased login id wins. MyProfile
-                // is null when nothing matches.
+                // The first user whose UserId is the upper-cased login id followed by '_' wins.
+                // MyProfile is null when nothing matches.
                 MyProfile = AllUsers.FirstOrDefault(u =>
-                    u.UserId != null && u.UserId.StartsWith(upper));
+                    u.UserId != null && u.UserId.StartsWith(upper + "_"));
             }
             else
             {
