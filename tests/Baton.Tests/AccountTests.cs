@@ -85,6 +85,12 @@ public sealed class AccountTests
         await app.LoginAsync("jungdh", "jungdh1234!");
         await app.WaitFor("=== DeviceManagerModalPage");
 
+        // The back key cancels as the close button does.
+        await app.Run("back");
+        await app.AnswerAsync("장치 관리가 취소되었습니다.");
+        await app.LoginAsync("jungdh", "jungdh1234!");
+        await app.WaitFor("=== DeviceManagerModalPage");
+
         await app.Run("tap 닫기");
         await app.AnswerAsync("장치 관리가 취소되었습니다.");
         Assert.StartsWith("=== LoginPage", app.Phone.Screen());

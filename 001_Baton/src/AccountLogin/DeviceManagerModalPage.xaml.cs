@@ -44,9 +44,16 @@ public partial class DeviceManagerModalPage : ContentPage
 
         var page = new DeviceManagerModalPage(httpClient, logonId);
         await parent.Navigation.PushModalAsync(new NavigationPage(page));
-        // Completes only when the close button sets false or the retry button sets true. The
-        // caller re-registers the current device only on true.
+        // Completes when the close button or the back key sets false or the retry button sets
+        // true. The caller re-registers the current device only on true.
         return await page._tcs.Task;
+    }
+
+    protected override bool OnBackButtonPressed()
+    {
+        // The back key closes the modal as the close button does.
+        _tcs.TrySetResult(false);
+        return base.OnBackButtonPressed();
     }
 
     private async Task LoadAsync()
