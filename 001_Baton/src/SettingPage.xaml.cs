@@ -125,7 +125,7 @@ public partial class SettingPage : ContentPage
             res.EnsureSuccessStatusCode();
 
             await using var stream = await res.Content.ReadAsStreamAsync();
-            var doc = await JsonDocument.ParseAsync(stream);
+            using var doc = await JsonDocument.ParseAsync(stream);
 
             // "version" is required. GetProperty throws if it is missing, and the outer catch
             // turns that into the error status and alert. Every other field is optional and has a

@@ -45,9 +45,9 @@ namespace Baton.Loading
                 osId = osId
             };
 
-            var content = new StringContent(JsonSerializer.Serialize(requestData), Encoding.UTF8, "application/json");
+            using var content = new StringContent(JsonSerializer.Serialize(requestData), Encoding.UTF8, "application/json");
 
-            var response = await _httpClient.PostAsync("Baton/RegisterPushSubscription", content);
+            using var response = await _httpClient.PostAsync("Baton/RegisterPushSubscription", content);
             var resultText = await response.Content.ReadAsStringAsync();
 
             // Only the HTTP status decides the result, whatever the body says.
