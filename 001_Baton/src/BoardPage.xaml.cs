@@ -10,7 +10,7 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Controls.Shapes;
 using Baton.Model.DTOs; // DTOs for tabs and board items
-using baton.Helpers;
+using Baton.Helpers;
 
 namespace Baton
 {

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging.Messages;
 
-namespace baton.Helpers;
+namespace Baton.Helpers;
 
 /// <summary>
 /// Carries the new font size as its value, so recipients read Value without a cast.

@@ -1,4 +1,4 @@
-using baton.Helpers;
+using Baton.Helpers;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 
