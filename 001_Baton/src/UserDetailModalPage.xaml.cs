@@ -59,8 +59,8 @@ public partial class UserDetailModalPage : ContentPage
             ImageLoadingIndicator.IsVisible = true;
             ImageLoadingIndicator.IsRunning = true;
 
-            var stremUrl = $"Baton/UserImage?userId={userId}";
-            byte[] imageBytes = await _httpClient.GetByteArrayAsync(stremUrl);
+            var imageUrl = $"Baton/UserImage?userId={userId}";
+            byte[] imageBytes = await _httpClient.GetByteArrayAsync(imageUrl);
 
             // 유효성 검사 (에러 응답이나 너무 작은 데이터는 무시)
             if (imageBytes != null && imageBytes.Length > 100)

@@ -70,11 +70,11 @@ public class Active
         // =============================
         // 2️⃣ deviceModel 기반 자동 등록 시도
         // =============================
-        var body2 = new StringContent(JsonSerializer.Serialize(
+        var modelBody = new StringContent(JsonSerializer.Serialize(
             new { logonId, deviceName = DeviceInfo.Model, osPlatform = DeviceInfo.Platform.ToString() }),
             Encoding.UTF8, "application/json");
 
-        var modelRes = await _httpClient.PostAsync("Baton/CheckDeviceModel", body2);
+        var modelRes = await _httpClient.PostAsync("Baton/CheckDeviceModel", modelBody);
         var modelJson = await modelRes.Content.ReadAsStringAsync();
 
         var modelObj = JsonSerializer.Deserialize<JsonElement>(modelJson);
@@ -123,8 +123,8 @@ public class Active
             TrySaveDeviceId(regText);
 
             // 등록 후 활성화 재확인
-            var body3 = new StringContent(JsonSerializer.Serialize(new { logonId }), Encoding.UTF8, "application/json");
-            var activeRes = await _httpClient.PostAsync("Baton/ActiveDeviceCheck", body3);
+            var activeBody = new StringContent(JsonSerializer.Serialize(new { logonId }), Encoding.UTF8, "application/json");
+            var activeRes = await _httpClient.PostAsync("Baton/ActiveDeviceCheck", activeBody);
             var activeRaw = await activeRes.Content.ReadAsStringAsync();
 
             // Success here needs both a success status and a success payload.

@@ -79,14 +79,14 @@ namespace Baton.Loading
             }
 
             // ② Case A / Case B 백필
-            var s = new BackFill(_http, _local, logonId);
+            var backFill = new BackFill(_http, _local, logonId);
             // Rooms with no last message timestamp sort last, so the most recently active rooms
             // are handed to the backfill first.
             var snaps = rooms
                 .OrderByDescending(x => x.LastMessageTs ?? DateTime.MinValue)
                 .Select(x => (roomId: x.RoomId, serverLastSeq: x.LastServerSeq, lastMessageTs: x.LastMessageTs));
 
-            await s.BackfillRoomsIfNeededAsync(
+            await backFill.BackfillRoomsIfNeededAsync(
                 snaps,
                 4,
                 200,

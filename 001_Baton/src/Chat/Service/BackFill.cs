@@ -247,9 +247,9 @@ namespace Baton.Chat.Service
             if (!string.IsNullOrWhiteSpace(etagRaw))
                 await _local.SetRoomMembersEtagAsync(roomId, etagRaw).ConfigureAwait(false);
 
-            var missing = members.Select(m => m.UserId).Distinct().ToList();
+            var memberIds = members.Select(m => m.UserId).Distinct().ToList();
 
-            return missing;
+            return memberIds;
         }
 
         private sealed record RoomMemberDto(string UserId, short Role, DateTime JoinedAt, bool IsActive);

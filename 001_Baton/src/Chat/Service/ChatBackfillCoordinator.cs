@@ -75,7 +75,7 @@ public sealed class ChatBackfillCoordinator : IChatBackfillCoordinator
 
     // ---------------- Public API
 
-    public async Task EnsureRoomsBackfillAsync(IEnumerable<(Guid roomId, long serverLastSeq, DateTime? lastTrimmedAt)> rooms,
+    public async Task EnsureRoomsBackfillAsync(IEnumerable<(Guid roomId, long serverLastSeq, DateTime? lastMsgDt)> rooms,
     bool syncMembers = true, bool syncAccounts = false, bool syncMeta = true, CancellationToken ct = default)
     {
         // Runs with a limit of 4 and 200 per room; this path does not take the per-room locks.

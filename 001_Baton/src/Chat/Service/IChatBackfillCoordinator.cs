@@ -19,7 +19,7 @@ public interface IChatBackfillCoordinator
     // syncAccounts：是否同步账号（完整）
     // syncMeta：是否同步轻量元数据
     Task EnsureRoomsBackfillAsync(
-        IEnumerable<(Guid roomId, long serverLastSeq, DateTime? lastTrimmedAt)> rooms,
+        IEnumerable<(Guid roomId, long serverLastSeq, DateTime? lastMsgDt)> rooms,
         bool syncMembers = true,
         bool syncAccounts = false,
         bool syncMeta = true,
