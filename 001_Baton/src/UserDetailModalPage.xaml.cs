@@ -9,7 +9,6 @@ using Baton.Organization;
 using Baton.Realtime;
 using Baton.SQLite;
 using Microsoft.Maui.ApplicationModel;
-using static System.Net.WebRequestMethods;
 using Application = Microsoft.Maui.Controls.Application;
 using Page = Microsoft.Maui.Controls.Page;
 

@@ -11,12 +11,6 @@ using System.Linq;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
-using CollectionView = Microsoft.Maui.Controls.CollectionView;
-using Colors = Microsoft.Maui.Graphics.Colors;
-using ItemsUpdatingScrollMode = Microsoft.Maui.Controls.ItemsUpdatingScrollMode;
-using JsonSerializer = System.Text.Json.JsonSerializer;
-using SelectionMode = Microsoft.Maui.Controls.SelectionMode;
-using TimeSpan = System.TimeSpan;
 
 
 namespace Baton.Chat;

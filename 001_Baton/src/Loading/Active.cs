@@ -83,7 +83,7 @@ public class Active
             needInfo.GetBoolean())
         {
             // 최초 등록: 최대 장치 수 초과 시 여기서 HTTP 409가 옴
-            int? versionCode = int.TryParse(AppInfo.Current.BuildString, out int code) ? code : (int?)null;
+            int? versionCode = int.TryParse(AppInfo.Current.BuildString, out int code) ? code : null;
 
             var registerInfo = new
             {

@@ -48,8 +48,6 @@ namespace Baton.Loading
             using var content = new StringContent(JsonSerializer.Serialize(requestData), Encoding.UTF8, "application/json");
 
             using var response = await _httpClient.PostAsync("Baton/RegisterPushSubscription", content);
-            var resultText = await response.Content.ReadAsStringAsync();
-
             // Only the HTTP status decides the result, whatever the body says.
             return response.IsSuccessStatusCode;
         }

@@ -73,13 +73,13 @@ public sealed class AndroidChatScrollController : IChatScrollController
     public void ScrollToBottom(object lastItem)
     {
         if (_view is null || lastItem is null) return;
-        ((ItemsView)_view).ScrollTo(lastItem, group: null, position: ScrollToPosition.End, animate: true);
+        _view.ScrollTo(lastItem, group: null, position: ScrollToPosition.End, animate: true);
     }
     public void AppendNewMessageAdjust(object message, bool wasAtBottom)
     {
  
         if (!wasAtBottom || _view is null || message is null) return;
-        ((ItemsView)_view).ScrollTo(message, group: null, position: ScrollToPosition.End, animate: true);
+        _view.ScrollTo(message, group: null, position: ScrollToPosition.End, animate: true);
     }
 
     // Call this if you need to unwind early due to an error.
