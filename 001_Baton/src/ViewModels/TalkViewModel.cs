@@ -29,7 +29,7 @@ public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
         set => SetProperty(ref _isBusy, value);
     }
     public ObservableCollection<MessageLocal> Messages { get; } = new();
-    // ★ 추가: 날짜별 헤더를 가진 그룹 컬렉션(UI는 이걸 바인딩)
+    // 날짜별 헤더를 가진 그룹 컬렉션(UI는 이걸 바인딩)
     public ObservableCollection<MessageGroupVM> Groups { get; } = new();
     private readonly Dictionary<DateOnly, MessageGroupVM> _groupMap = new();
 
@@ -44,7 +44,7 @@ public sealed class TalkViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
             _local = local;       // 의존성 바인딩 (Nullable risk CS8618 방지를 위해 할당)
             _rt = rt;             // 의존성 바인딩
             _api = api;           // 필요 시 REST 보조
-            _roomsVm = roomsVm;  // 추가
+            _roomsVm = roomsVm;
                                  // ⚠️ MessageReceived 핸들러는 여기서 연결하지 않음
         }
         catch (Exception ex)
